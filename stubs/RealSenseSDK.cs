@@ -378,6 +378,11 @@ public class PXCMFaceConfiguration : PXCMBase
         public bool isEnabled;
         public int maxTrackedFaces = 1;
         public SmoothingLevelType smoothingLevel;
+
+        internal PoseConfiguration Copy()
+        {
+            return (PoseConfiguration)MemberwiseClone();
+        }
     }
 
     public delegate void OnFiredAlertDelegate(PXCMFaceData.AlertData alertData);
@@ -396,7 +401,7 @@ public class PXCMFaceConfiguration : PXCMBase
     {
         lock (module.frameLock)
         {
-            module.pose = new PoseConfiguration { isEnabled = pose.isEnabled, maxTrackedFaces = pose.maxTrackedFaces, smoothingLevel = pose.smoothingLevel };
+            module.pose = pose.Copy();
             module.alertHandlers = alertHandlers.ToList();
         }
         return pxcmStatus.PXCM_STATUS_NO_ERROR;
@@ -406,7 +411,7 @@ public class PXCMFaceConfiguration : PXCMBase
     {
         lock (module.frameLock)
         {
-            pose = new PoseConfiguration { isEnabled = module.pose.isEnabled, maxTrackedFaces = module.pose.maxTrackedFaces, smoothingLevel = module.pose.smoothingLevel };
+            pose = module.pose.Copy();
             alertHandlers = module.alertHandlers.ToList();
         }
         return pxcmStatus.PXCM_STATUS_NO_ERROR;
