@@ -141,8 +141,8 @@ internal class PlaybackFrame
     {
         var frame = new PlaybackFrame();
         // say= is last on its line and takes the rest of it.
-        int sayAt = line.StartsWith("say=") ? 0 : line.IndexOf(" say=") + 1;
-        if (sayAt > 0 || line.StartsWith("say="))
+        int sayAt = (" " + line).IndexOf(" say=");
+        if (sayAt >= 0)
         {
             frame.say = line.Substring(sayAt + 4);
             line = line.Substring(0, sayAt);
