@@ -280,6 +280,9 @@ public class RealSenseInput : MonoBehaviour
     /// </summary>
     public void OnDisable()
     {
+        // The stream stops first, so no SDK-thread callback reaches the outputs disposed below.
+        if (SenseManager != null)
+            SenseManager.Close();
         if (SpeechRecogition != null)
         {
             SpeechRecogition.Dispose();
@@ -305,11 +308,10 @@ public class RealSenseInput : MonoBehaviour
             SegmentationModule.Dispose();
             SegmentationModule = null;
         }
-        // The manager is closed only after the modules and projection it produced have been
+        // The manager is disposed only after the modules and projection it produced have been
         // disposed.
         if (SenseManager != null)
         {
-            SenseManager.Close();
             SenseManager.Dispose();
             SenseManager = null;
         }
@@ -418,7 +420,7 @@ public class RealSenseInput : MonoBehaviour
                 PXCMImage.ImageData idata;
                 pxcmStatus status = image.AcquireAccess(PXCMImage.Access.ACCESS_READ, PXCMImage.PixelFormat.PIXEL_FORMAT_RGB32, out idata);
                 // Non-negative statuses count as success, so warnings still proceed. On failure
-                // the dequeued buffer is not returned to either queue.
+                // the dequeued buffer goes back to writeQueue.
                 if (status >= pxcmStatus.PXCM_STATUS_NO_ERROR)
                 {
                     // Swaps the byte order of each pixel into the buffer, using a packed
@@ -429,6 +431,13 @@ public class RealSenseInput : MonoBehaviour
                     lock (syncHandle)
                     {
                         readQueue.Enqueue(buffer);
+                    }
+                }
+                else
+                {
+                    lock (syncHandle)
+                    {
+                        writeQueue.Enqueue(buffer);
                     }
                 }
             }
@@ -599,7 +608,7 @@ public class RealSenseInput : MonoBehaviour
         // The main thread pulls the latest segmented frame that the SDK thread pushed.
         segmentationTransfer.ReadTexture(ref segmentationImageTexture);
         // 3D Seg
-        if (enableStream && !enableBlobSegmentation)
+        if (enableStream && !enableBlobSegmentation && segmentationVideo != null)
             segmentationVideo.SetTexture(segmentationImageTexture);
     }
 
