@@ -87,21 +87,18 @@ public class RealSenseInput : MonoBehaviour
 
         // Only these three flags are compared with the init* fields; a change in any of them
         // restarts the whole pipeline.
-        var faceSelected = enableHeadTrack;
-        var segSelected = selfStream;
-        var blobSelected = blobSegmentation;
         if (
-            faceSelected != initFace ||
-            segSelected != initSegmentation ||
-            blobSelected != initBlob)
+            headTrack != initFace ||
+            selfStream != initSegmentation ||
+            blobSegmentation != initBlob)
         {
             // OnDisable and OnEnable run as a pair here, so the SDK session is torn down and
             // rebuilt with the new module set. The init* fields must be updated between the two
             // calls because OnEnable reads them.
             OnDisable();
-            initFace = faceSelected;
-            initSegmentation = segSelected;
-            initBlob = blobSelected;
+            initFace = headTrack;
+            initSegmentation = selfStream;
+            initBlob = blobSegmentation;
             OnEnable();
         }
         // The video panel shows only for the 3D segmentation stream, not for blob mode.
