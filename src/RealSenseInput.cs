@@ -564,11 +564,11 @@ public class RealSenseInput : MonoBehaviour
             {
 
                 PXCMFaceData.Face face = FaceDataOutput.QueryFaceByIndex(i);
-                PXCMFaceData.PoseData poseDataOut1 = face.QueryPose();
+                PXCMFaceData.PoseData pose = face.QueryPose();
                 PXCMFaceData.PoseEulerAngles poseData;
-                bool headRotation = poseDataOut1.QueryPoseAngles(out poseData);
+                bool headRotation = pose.QueryPoseAngles(out poseData);
                 PXCMFaceData.HeadPosition headdata;
-                bool headPosition = poseDataOut1.QueryHeadPosition(out headdata);
+                bool headPosition = pose.QueryHeadPosition(out headdata);
 
                 // Rotation and position are written even when the queries fail. Only worldHeadPos
                 // and the control callbacks depend on the success flags.
@@ -579,7 +579,7 @@ public class RealSenseInput : MonoBehaviour
                     worldHeadPos = headPos;
                 }
 
-                faceConfidence = poseDataOut1.QueryConfidence();
+                faceConfidence = pose.QueryConfidence();
                 // A confidence of zero suppresses both callbacks, so the controls keep their last
                 // pose.
                 if (headRotation && realsenseControls != null && faceConfidence > 0)
